@@ -25,6 +25,10 @@ public class OxmlGitCoreTests
     // Versions are keyed by their time string, to the second: the next save must fall in a later second.
     private static void NextSecond() => System.Threading.Thread.Sleep(1001 - DateTime.Now.Millisecond);
 
+    // The hash that a version keeps of a document's text.
+    private static string TextHash(string text) => Convert.ToHexString(SHA256.HashData(
+        Encoding.UTF8.GetBytes(Convert.ToBase64String(Encoding.UTF8.GetBytes(text))))).ToLowerInvariant();
+
     [Fact]
     public void SaveVersion_StoresTheVersionInTheDocument()
     {
@@ -37,10 +41,113 @@ public class OxmlGitCoreTests
         var v = Assert.Single(core.GetVersions().Elements("version"));
         Assert.Equal("first draft", v.Element("comment").Value);
         Assert.Equal("notes.docx", v.Element("docName").Value);
-        string b64 = Convert.ToBase64String(Encoding.UTF8.GetBytes("Alpha\rBeta\r"));
-        Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(b64))).ToLowerInvariant(), v.Element("hashText").Value);
+        Assert.Equal(TextHash("Alpha\rBeta\r"), v.Element("hashText").Value);
         Assert.Equal("2", v.Element("paraCount").Value);
         Assert.StartsWith("Z1:", v.Element("docx").Value);
         Assert.Equal("0", v.Element("inlineShapeCount").Value);
+    }
+
+    [Fact]
+    public void FindVersion_ReturnsTheVersionAtThatTime_AndThrowsForAnUnknownTime()
+    {
+        var app = new Application();
+        var core = new OxmlGitCore(app, app.Documents.Open(MakeDocx("a.docx", "One")));
+        core.SaveVersion("first");
+        NextSecond();
+        core.SaveVersion("second");
+        string second = core.GetVersions().Elements("version").Last().Attribute("time").Value;
+
+        Assert.Equal("second", core.FindVersion(second).Element("comment").Value);
+        var ex = Assert.Throws<Exception>(() => core.FindVersion("1999-01-01 00:00:00"));
+        Assert.Equal(Lang.T("err.versionNotFound", "1999-01-01 00:00:00"), ex.Message);
+    }
+
+    [Fact]
+    public void DeleteVersion_KeepsTheOthersInOnePart_AcrossSaveAndOpen()
+    {
+        string path = MakeDocx("a.docx", "One");
+        var app = new Application();
+        var doc = app.Documents.Open(path);
+        var core = new OxmlGitCore(app, doc);
+        core.SaveVersion("first");
+        NextSecond();
+        core.SaveVersion("second");
+        string first = core.GetVersions().Elements("version").First().Attribute("time").Value;
+
+        core.DeleteVersion(first);
+        doc.Save();
+
+        var app2 = new Application();
+        var reopened = app2.Documents.Open(path);
+        Assert.Equal(1, reopened.CustomXMLParts.Count);
+        var kept = new OxmlGitCore(app2, reopened).GetVersions();
+        Assert.Equal("second", Assert.Single(kept.Elements("version")).Element("comment").Value);
+        Assert.Equal(core.GetVersions().ToString(), kept.ToString());
+    }
+
+    [Fact]
+    public void VerifyRestore_ChecksTheTextWithAndWithoutAFileCopy()
+    {
+        string path = MakeDocx("a.docx", "One", "Two");
+        var app = new Application();
+        var doc = app.Documents.Open(path);
+        var core = new OxmlGitCore(app, doc);
+        core.SaveVersion("with copy");
+        File.Delete(path);
+        NextSecond();
+        core.SaveVersion("without copy");
+        var withCopy = core.GetVersions().Elements("version").First();
+        var without = core.GetVersions().Elements("version").Last();
+        Assert.Null(without.Element("docx"));
+        Assert.Null(core.VerifyRestore(withCopy));
+        Assert.Null(core.VerifyRestore(without));
+
+        doc.Paragraphs[1].Range.Delete();
+
+        string stored = TextHash("One\rTwo\r").Substring(0, 16), now = TextHash("Two\r").Substring(0, 16);
+        Assert.Equal(Lang.T("err.binHashMismatch", stored, now), core.VerifyRestore(withCopy));
+        Assert.Equal(Lang.T("err.hashMismatch", stored, now), core.VerifyRestore(without));
+    }
+
+    [Fact]
+    public void VerifyRestore_ReportsOtherPictureCountsWhenTheTextMatches()
+    {
+        var app = new Application();
+        var doc = app.Documents.Open(MakeDocx("a.docx", "One", "Two"));
+        var core = new OxmlGitCore(app, doc);
+        core.SaveVersion("no picture");
+        var v = Assert.Single(core.GetVersions().Elements("version"));
+
+        doc.Range().Delete();
+        app.Selection.InsertXML("<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'"
+            + " xmlns:wp='http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing'><w:body>"
+            + "<w:p><w:r><w:t>One</w:t></w:r></w:p><w:p><w:r><w:t>Two</w:t></w:r><w:r><w:drawing>"
+            + "<wp:inline><wp:extent cx='9525' cy='9525'/><wp:docPr id='1' name='Picture 1'/></wp:inline>"
+            + "</w:drawing></w:r></w:p></w:body></w:document>");
+        doc.Paragraphs[doc.Paragraphs.Count].Range.Delete();
+
+        Assert.Equal(Lang.T("err.binImageMismatch", 0, 0, 1, 0), core.VerifyRestore(v));
+    }
+
+    [Fact]
+    public void ValidateCommitComment_AcceptsOnlyLettersDigitsSpacesDashesAndUnderscores()
+    {
+        Assert.True(OxmlGitCore.ValidateCommitComment("Fix 2 typos-in_intro"));
+        Assert.False(OxmlGitCore.ValidateCommitComment(""));
+        Assert.False(OxmlGitCore.ValidateCommitComment("   "));
+        Assert.False(OxmlGitCore.ValidateCommitComment("v1.0"));
+        Assert.False(OxmlGitCore.ValidateCommitComment("Entwurf für Mai"));
+    }
+
+    [Fact]
+    public void ComputeRestoreSavePath_TakesTheFirstFreeName()
+    {
+        string path = Path.Combine(dir, "report.docx");
+        Assert.Equal(path, OxmlGitCore.ComputeRestoreSavePath(path));
+        File.WriteAllText(path, "");
+        Assert.Equal(Path.Combine(dir, "report (1).docx"), OxmlGitCore.ComputeRestoreSavePath(path));
+        File.WriteAllText(Path.Combine(dir, "report (1).docx"), "");
+        Assert.Equal(Path.Combine(dir, "report (2).docx"), OxmlGitCore.ComputeRestoreSavePath(path));
+        Assert.Equal("", OxmlGitCore.ComputeRestoreSavePath(""));
     }
 }
