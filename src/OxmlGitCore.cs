@@ -187,22 +187,21 @@ namespace OxmlGit
             string time = v.Attribute("time")?.Value ?? "";
             if (!string.IsNullOrEmpty(docx))
             {
+                string comment = v.Element("comment")?.Value ?? "";
+                // The comment is checked before anything is opened or closed, so a refusal leaves the document as it was.
+                if (!ValidateCommitComment(comment)) throw new ArgumentException(Lang.T("commit.invalid"));
                 string tempDocx = Path.Combine(Path.GetTempPath(), "oxmlgit_restore_" + Guid.NewGuid().ToString("N") + ".docx");
                 try
                 {
                     File.WriteAllBytes(tempDocx, DecompressB64(docx));
                     Document restoredDoc = wordApp().Documents.Open(tempDocx);
                     string liveFull = doc.FullName;                 // 记一份，另存时定位目录和文件名用
-                    string comment = v.Element("comment")?.Value ?? "";
                     // 旧doc里还留着当前的历史，关闭前先记下那份XML
                     string histXml = doc.CustomXMLParts.Count > 0 ? GetVersions().ToString() : "";
                     object _missing = Type.Missing;
                     object _no = Microsoft.Office.Interop.Word.WdSaveOptions.wdDoNotSaveChanges;
                     ((_Document)doc).Close(ref _no, ref _missing, ref _missing);
                     restoredDoc.Activate();
-                    // If the comment fails validation, this throws after the original document is
-                    // already closed. The restored copy is then left open under its temp name, and
-                    // the finally block tries to delete that temp file while Word still holds it.
                     TrySaveAsWithCommitName(restoredDoc, liveFull, comment);
                     // Every later call, including WriteVersions below, works on the restored
                     // document from here on.

@@ -150,4 +150,68 @@ public class OxmlGitCoreTests
         Assert.Equal(Path.Combine(dir, "report (2).docx"), OxmlGitCore.ComputeRestoreSavePath(path));
         Assert.Equal("", OxmlGitCore.ComputeRestoreSavePath(""));
     }
+
+    [Fact]
+    public void ApplyRestore_FromAFileCopy_SavesItBesideTheOriginal_AndKeepsOrDropsTheHistory()
+    {
+        string path = MakeDocx("a.docx", "One", "Two");
+        var app = new Application();
+        var doc = app.Documents.Open(path);
+        var core = new OxmlGitCore(app, doc);
+        core.SaveVersion("first");
+        doc.Paragraphs[1].Range.Delete();
+        NextSecond();
+        core.SaveVersion("second");
+        var first = core.GetVersions().Elements("version").First();
+        string history = core.GetVersions().ToString();
+
+        core.ApplyRestore(first, true);
+
+        Assert.Null(core.VerifyRestore(first));
+        Assert.Equal(history, core.GetVersions().ToString());
+        Assert.Equal("One\rTwo\r", new Application().Documents.Open(Path.Combine(dir, "a (1).docx")).Content.Text);
+
+        core.ApplyRestore(first, false);
+
+        Assert.Null(core.VerifyRestore(first));
+        Assert.Empty(core.GetVersions().Elements());
+    }
+
+    [Fact]
+    public void ApplyRestore_WithoutAFileCopy_ReplacesTheBodyFromTheStoredXml()
+    {
+        string path = MakeDocx("a.docx", "One", "Two");
+        var app = new Application();
+        var doc = app.Documents.Open(path);
+        var core = new OxmlGitCore(app, doc);
+        File.Delete(path);
+        core.SaveVersion("off disk");
+        var v = Assert.Single(core.GetVersions().Elements("version"));
+        doc.Paragraphs[1].Range.Delete();
+
+        core.ApplyRestore(v);
+
+        Assert.Null(core.VerifyRestore(v));
+        Assert.Equal("One\rTwo\r", doc.Content.Text);
+        var ex = Assert.Throws<Exception>(() => core.ApplyRestore(new System.Xml.Linq.XElement("version", new System.Xml.Linq.XAttribute("time", "2026-01-01 00:00:00"))));
+        Assert.Equal(Lang.T("err.versionNoContent", "2026-01-01 00:00:00"), ex.Message);
+    }
+
+    [Fact]
+    public void ApplyRestore_RefusesABadCommentBeforeClosingTheDocument()
+    {
+        string path = MakeDocx("a.docx", "One");
+        var app = new Application();
+        var doc = app.Documents.Open(path);
+        var core = new OxmlGitCore(app, doc);
+        core.SaveVersion("v1.0");
+        var v = Assert.Single(core.GetVersions().Elements("version"));
+
+        var ex = Assert.Throws<ArgumentException>(() => core.ApplyRestore(v));
+
+        Assert.Equal(Lang.T("commit.invalid"), ex.Message);
+        Assert.Single(Directory.GetFiles(dir));
+        Assert.Null(core.VerifyRestore(v));
+        doc.Save();
+    }
 }
