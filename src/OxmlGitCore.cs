@@ -188,7 +188,8 @@ namespace OxmlGit
             if (!string.IsNullOrEmpty(docx))
             {
                 string comment = v.Element("comment")?.Value ?? "";
-                // The comment is checked before anything is opened or closed, so a refusal leaves the document as it was.
+                // The comment is checked before anything is opened or closed, so that a refusal
+                // leaves the document open and unchanged.
                 if (!ValidateCommitComment(comment)) throw new ArgumentException(Lang.T("commit.invalid"));
                 string tempDocx = Path.Combine(Path.GetTempPath(), "oxmlgit_restore_" + Guid.NewGuid().ToString("N") + ".docx");
                 try

@@ -9,17 +9,21 @@ using OxmlGit;
 using Xunit;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
-public class OxmlGitCoreTests
+public class OxmlGitCoreTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("oxmlgit_test_").FullName;
+    private string DocPath => Path.Combine(dir, "a.docx");
 
-    // Writes a .docx with one paragraph a text, as a user's document on disk.
-    private string MakeDocx(string name, params string[] texts)
+    public void Dispose() => Directory.Delete(dir, true);
+
+    // Writes a.docx with one paragraph a text, as a user's document on disk, and opens it as Word hands it to the add-in.
+    private (Application, Document, OxmlGitCore) Open(params string[] texts)
     {
-        string path = Path.Combine(dir, name);
-        using (var d = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        using (var d = WordprocessingDocument.Create(DocPath, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
             d.AddMainDocumentPart().Document = new W.Document(new W.Body(texts.Select(t => new W.Paragraph(new W.Run(new W.Text(t))))));
-        return path;
+        var app = new Application();
+        var doc = app.Documents.Open(DocPath);
+        return (app, doc, new OxmlGitCore(app, doc));
     }
 
     // Versions are keyed by their time string, to the second: the next save must fall in a later second.
@@ -32,15 +36,13 @@ public class OxmlGitCoreTests
     [Fact]
     public void SaveVersion_StoresTheVersionInTheDocument()
     {
-        var app = new Application();
-        var doc = app.Documents.Open(MakeDocx("notes.docx", "Alpha", "Beta"));
-        var core = new OxmlGitCore(app, doc);
+        var (_, _, core) = Open("Alpha", "Beta");
 
         core.SaveVersion("first draft");
 
         var v = Assert.Single(core.GetVersions().Elements("version"));
         Assert.Equal("first draft", v.Element("comment").Value);
-        Assert.Equal("notes.docx", v.Element("docName").Value);
+        Assert.Equal("a.docx", v.Element("docName").Value);
         Assert.Equal(TextHash("Alpha\rBeta\r"), v.Element("hashText").Value);
         Assert.Equal("2", v.Element("paraCount").Value);
         Assert.StartsWith("Z1:", v.Element("docx").Value);
@@ -50,8 +52,7 @@ public class OxmlGitCoreTests
     [Fact]
     public void FindVersion_ReturnsTheVersionAtThatTime_AndThrowsForAnUnknownTime()
     {
-        var app = new Application();
-        var core = new OxmlGitCore(app, app.Documents.Open(MakeDocx("a.docx", "One")));
+        var (_, _, core) = Open("One");
         core.SaveVersion("first");
         NextSecond();
         core.SaveVersion("second");
@@ -65,10 +66,7 @@ public class OxmlGitCoreTests
     [Fact]
     public void DeleteVersion_KeepsTheOthersInOnePart_AcrossSaveAndOpen()
     {
-        string path = MakeDocx("a.docx", "One");
-        var app = new Application();
-        var doc = app.Documents.Open(path);
-        var core = new OxmlGitCore(app, doc);
+        var (_, doc, core) = Open("One");
         core.SaveVersion("first");
         NextSecond();
         core.SaveVersion("second");
@@ -78,7 +76,7 @@ public class OxmlGitCoreTests
         doc.Save();
 
         var app2 = new Application();
-        var reopened = app2.Documents.Open(path);
+        var reopened = app2.Documents.Open(DocPath);
         Assert.Equal(1, reopened.CustomXMLParts.Count);
         var kept = new OxmlGitCore(app2, reopened).GetVersions();
         Assert.Equal("second", Assert.Single(kept.Elements("version")).Element("comment").Value);
@@ -88,12 +86,9 @@ public class OxmlGitCoreTests
     [Fact]
     public void VerifyRestore_ChecksTheTextWithAndWithoutAFileCopy()
     {
-        string path = MakeDocx("a.docx", "One", "Two");
-        var app = new Application();
-        var doc = app.Documents.Open(path);
-        var core = new OxmlGitCore(app, doc);
+        var (_, doc, core) = Open("One", "Two");
         core.SaveVersion("with copy");
-        File.Delete(path);
+        File.Delete(DocPath);
         NextSecond();
         core.SaveVersion("without copy");
         var withCopy = core.GetVersions().Elements("version").First();
@@ -112,9 +107,7 @@ public class OxmlGitCoreTests
     [Fact]
     public void VerifyRestore_ReportsOtherPictureCountsWhenTheTextMatches()
     {
-        var app = new Application();
-        var doc = app.Documents.Open(MakeDocx("a.docx", "One", "Two"));
-        var core = new OxmlGitCore(app, doc);
+        var (app, doc, core) = Open("One", "Two");
         core.SaveVersion("no picture");
         var v = Assert.Single(core.GetVersions().Elements("version"));
 
@@ -154,10 +147,7 @@ public class OxmlGitCoreTests
     [Fact]
     public void ApplyRestore_FromAFileCopy_SavesItBesideTheOriginal_AndKeepsOrDropsTheHistory()
     {
-        string path = MakeDocx("a.docx", "One", "Two");
-        var app = new Application();
-        var doc = app.Documents.Open(path);
-        var core = new OxmlGitCore(app, doc);
+        var (_, doc, core) = Open("One", "Two");
         core.SaveVersion("first");
         doc.Paragraphs[1].Range.Delete();
         NextSecond();
@@ -180,11 +170,8 @@ public class OxmlGitCoreTests
     [Fact]
     public void ApplyRestore_WithoutAFileCopy_ReplacesTheBodyFromTheStoredXml()
     {
-        string path = MakeDocx("a.docx", "One", "Two");
-        var app = new Application();
-        var doc = app.Documents.Open(path);
-        var core = new OxmlGitCore(app, doc);
-        File.Delete(path);
+        var (_, doc, core) = Open("One", "Two");
+        File.Delete(DocPath);
         core.SaveVersion("off disk");
         var v = Assert.Single(core.GetVersions().Elements("version"));
         doc.Paragraphs[1].Range.Delete();
@@ -200,10 +187,7 @@ public class OxmlGitCoreTests
     [Fact]
     public void ApplyRestore_RefusesABadCommentBeforeClosingTheDocument()
     {
-        string path = MakeDocx("a.docx", "One");
-        var app = new Application();
-        var doc = app.Documents.Open(path);
-        var core = new OxmlGitCore(app, doc);
+        var (_, doc, core) = Open("One");
         core.SaveVersion("v1.0");
         var v = Assert.Single(core.GetVersions().Elements("version"));
 
