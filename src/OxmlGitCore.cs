@@ -223,12 +223,12 @@ namespace OxmlGit
             if (!string.IsNullOrEmpty(contentXml))
             {
                 string xml = Encoding.UTF8.GetString(DecompressB64(contentXml));
-                // The whole body is cleared and the insertion happens at the start of the
-                // Selection. This assumes the Selection belongs to this document, since
-                // wordApp().Selection follows the active window.
+                // The whole body is cleared and the insertion happens at the start of this
+                // document's own range, whichever window is active.
                 doc.Range().Delete();
-                wordApp().Selection.Collapse(WdCollapseDirection.wdCollapseStart);
-                wordApp().Selection.InsertXML(xml);
+                var start = doc.Range();
+                start.Collapse(WdCollapseDirection.wdCollapseStart);
+                start.InsertXML(xml);
                 TrimTrailingEmptyParagraphs(v);
                 Logger.Log("ApplyRestore", "restored(xml): " + time);
                 return;
@@ -256,8 +256,9 @@ namespace OxmlGit
                 try { text = last.Text ?? ""; } catch { }
                 if (string.IsNullOrWhiteSpace(text.Trim()))
                 {
+                    // Word never deletes the final paragraph mark, so the mark before it goes instead.
                     object missing = Type.Missing;
-                    last.Delete(ref missing, ref missing);
+                    doc.Paragraphs[doc.Paragraphs.Count - 1].Range.Characters.Last.Delete(ref missing, ref missing);
                 }
                 else break;
             }

@@ -1,7 +1,6 @@
 // Stand-in for Microsoft Word's interop types (namespace Microsoft.Office.Interop.Word). Word is the
 // host program of OxmlGit and cannot run here. Each open document is kept as a real .docx package in
 // memory through DocumentFormat.OpenXml; only the members that src/ and example/ call are here.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -19,30 +18,12 @@ namespace Microsoft.Office.Interop.Word
 
     public class Application
     {
-        internal Document Active;
-
-        public Application() { Documents = new Documents(this); }
-
-        public Documents Documents { get; }
-
-        // The selection of the active document.
-        public Selection Selection => Active?.Selection;
+        public Documents Documents { get; } = new Documents();
     }
 
     public class Documents
     {
-        private readonly Application app;
-        internal readonly List<Document> OpenDocs = new List<Document>();
-
-        internal Documents(Application app) { this.app = app; }
-
-        public Document Open(string FileName)
-        {
-            var d = new Document(app, Path.GetFullPath(FileName));
-            OpenDocs.Add(d);
-            app.Active = d;
-            return d;
-        }
+        public Document Open(string FileName) => new Document(Path.GetFullPath(FileName));
     }
 
     public interface _Document
@@ -52,18 +33,14 @@ namespace Microsoft.Office.Interop.Word
 
     public class Document : _Document
     {
-        private readonly Application app;
         internal readonly WordprocessingDocument Package;
-        internal readonly Selection Selection;
 
-        internal Document(Application app, string fullName)
+        internal Document(string fullName)
         {
-            this.app = app;
             FullName = fullName;
             var stream = new MemoryStream();
             stream.Write(File.ReadAllBytes(fullName));
             Package = WordprocessingDocument.Open(stream, true);
-            Selection = new Selection(this);
             Saved = true;
         }
 
@@ -92,15 +69,11 @@ namespace Microsoft.Office.Interop.Word
             Save();
         }
 
-        public void Activate() { app.Active = this; }
+        // There is no window here to bring to the front.
+        public void Activate() { }
 
         // Only wdDoNotSaveChanges is used: the document is dropped with its unsaved changes.
-        void _Document.Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument)
-        {
-            Package.Dispose();
-            app.Documents.OpenDocs.Remove(this);
-            if (app.Active == this) app.Active = app.Documents.OpenDocs.LastOrDefault();
-        }
+        void _Document.Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => Package.Dispose();
     }
 
     public class Paragraphs
@@ -129,17 +102,24 @@ namespace Microsoft.Office.Interop.Word
         public int Count { get; internal set; }
     }
 
-    // The whole body, or one paragraph of it.
+    public class Characters
+    {
+        public Range Last { get; internal set; }
+    }
+
+    // The whole body, one paragraph of it, or (mark) one paragraph's mark.
     public class Range
     {
-        internal static readonly XNamespace Wml = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        private static readonly XNamespace Wml = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
         private readonly Document doc;
         private readonly W.Paragraph only;
+        private readonly bool mark;
 
-        internal Range(Document doc, W.Paragraph only)
+        internal Range(Document doc, W.Paragraph only, bool mark = false)
         {
             this.doc = doc;
             this.only = only;
+            this.mark = mark;
         }
 
         private List<W.Paragraph> Paras => only != null ? new List<W.Paragraph> { only } : doc.AllParagraphs;
@@ -153,39 +133,41 @@ namespace Microsoft.Office.Interop.Word
                 new XElement(Wml + "body", Paras.Select(p => XElement.Parse(p.OuterXml)))).ToString();
         }
 
-        // As in Word, a document keeps at least one paragraph.
+        public Characters Characters => new Characters { Last = new Range(doc, Paras.Last(), true) };
+
+        // As in Word, the final paragraph mark is never deleted: the last paragraph loses its content and stays.
+        // Deleting another paragraph's mark joins that paragraph's content to the start of the next one.
         public void Delete()
         {
-            var paras = Paras;
-            if (paras.Count > 0) doc.Selection.At = Math.Min(doc.Selection.At, doc.AllParagraphs.IndexOf(paras[0]));
-            foreach (var p in paras) p.Remove();
-            if (doc.AllParagraphs.Count == 0) doc.Body.InsertAt(new W.Paragraph(), 0);
+            var final = doc.AllParagraphs.Last();
+            if (!mark)
+                foreach (var p in Paras)
+                    if (p == final) foreach (var c in Content(p)) c.Remove();
+                    else p.Remove();
+            else if (only != final)
+            {
+                var next = only.NextSibling<W.Paragraph>();
+                int at = next.ParagraphProperties == null ? 0 : 1;
+                foreach (var c in Content(only)) { c.Remove(); next.InsertAt(c, at++); }
+                only.Remove();
+            }
             doc.Saved = false;
         }
 
+        private static List<DocumentFormat.OpenXml.OpenXmlElement> Content(W.Paragraph p) =>
+            p.ChildElements.Where(c => !(c is W.ParagraphProperties)).ToList();
+
         public void Delete(ref object Unit, ref object Count) => Delete();
-    }
 
-    // The selection here is always an insertion point, before the paragraph at index At.
-    public class Selection
-    {
-        private readonly Document doc;
-        internal int At;
-
-        internal Selection(Document doc) { this.doc = doc; }
-
+        // Only the start of a range is used here: InsertXML always inserts there.
         public void Collapse(WdCollapseDirection Direction) { }
 
-        // Inserts the body paragraphs of that XML before the paragraph at the insertion point.
+        // Inserts the body paragraphs of that XML before the range's first paragraph.
         public void InsertXML(string XML)
         {
-            var all = doc.AllParagraphs;
-            var target = all[Math.Min(At, all.Count - 1)];
-            foreach (var x in XDocument.Parse(XML).Descendants(Range.Wml + "body").Elements(Range.Wml + "p"))
-            {
+            var target = Paras[0];
+            foreach (var x in XDocument.Parse(XML).Descendants(Wml + "body").Elements(Wml + "p"))
                 target.InsertBeforeSelf(new W.Paragraph(x.ToString()));
-                At++;
-            }
             doc.Saved = false;
         }
     }

@@ -107,17 +107,16 @@ public class OxmlGitCoreTests : IDisposable
     [Fact]
     public void VerifyRestore_ReportsOtherPictureCountsWhenTheTextMatches()
     {
-        var (app, doc, core) = Open("One", "Two");
+        var (_, doc, core) = Open("One", "Two");
         core.SaveVersion("no picture");
         var v = Assert.Single(core.GetVersions().Elements("version"));
 
-        doc.Range().Delete();
-        app.Selection.InsertXML("<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'"
+        doc.Paragraphs[1].Range.Delete();
+        doc.Range().InsertXML("<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'"
             + " xmlns:wp='http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing'><w:body>"
-            + "<w:p><w:r><w:t>One</w:t></w:r></w:p><w:p><w:r><w:t>Two</w:t></w:r><w:r><w:drawing>"
+            + "<w:p><w:r><w:t>One</w:t></w:r><w:r><w:drawing>"
             + "<wp:inline><wp:extent cx='9525' cy='9525'/><wp:docPr id='1' name='Picture 1'/></wp:inline>"
             + "</w:drawing></w:r></w:p></w:body></w:document>");
-        doc.Paragraphs[doc.Paragraphs.Count].Range.Delete();
 
         Assert.Equal(Lang.T("err.binImageMismatch", 0, 0, 1, 0), core.VerifyRestore(v));
     }
@@ -168,18 +167,22 @@ public class OxmlGitCoreTests : IDisposable
     }
 
     [Fact]
-    public void ApplyRestore_WithoutAFileCopy_ReplacesTheBodyFromTheStoredXml()
+    public async System.Threading.Tasks.Task ApplyRestore_WithoutAFileCopy_ReplacesTheBodyFromTheStoredXml_EvenWhenAnotherDocumentIsActive()
     {
-        var (_, doc, core) = Open("One", "Two");
+        var (app, doc, core) = Open("One", "Two");
         File.Delete(DocPath);
         core.SaveVersion("off disk");
         var v = Assert.Single(core.GetVersions().Elements("version"));
         doc.Paragraphs[1].Range.Delete();
+        doc.Save();
+        var other = app.Documents.Open(DocPath);
 
-        core.ApplyRestore(v);
+        // Word's final paragraph mark cannot be deleted; the trim must still finish.
+        await System.Threading.Tasks.Task.Run(() => core.ApplyRestore(v)).WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Null(core.VerifyRestore(v));
         Assert.Equal("One\rTwo\r", doc.Content.Text);
+        Assert.Equal("Two\r", other.Content.Text);
         var ex = Assert.Throws<Exception>(() => core.ApplyRestore(new System.Xml.Linq.XElement("version", new System.Xml.Linq.XAttribute("time", "2026-01-01 00:00:00"))));
         Assert.Equal(Lang.T("err.versionNoContent", "2026-01-01 00:00:00"), ex.Message);
     }
