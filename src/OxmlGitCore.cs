@@ -296,6 +296,7 @@ namespace OxmlGit
             catch (Exception ex)
             {
                 Logger.Log("TrySaveAsWithCommitName", "SaveAs failed: " + ex.Message);
+                throw;
             }
         }
 
