@@ -199,9 +199,9 @@ namespace OxmlGit
                     string liveFull = doc.FullName;                 // 记一份，另存时定位目录和文件名用
                     // 旧doc里还留着当前的历史，关闭前先记下那份XML
                     string histXml = doc.CustomXMLParts.Count > 0 ? GetVersions().ToString() : "";
-                    object _missing = Type.Missing;
-                    object _no = Microsoft.Office.Interop.Word.WdSaveOptions.wdDoNotSaveChanges;
-                    ((_Document)doc).Close(ref _no, ref _missing, ref _missing);
+                    object missing = Type.Missing;
+                    object doNotSave = WdSaveOptions.wdDoNotSaveChanges;
+                    ((_Document)doc).Close(ref doNotSave, ref missing, ref missing);
                     restoredDoc.Activate();
                     TrySaveAsWithCommitName(restoredDoc, liveFull, comment);
                     // Every later call, including WriteVersions below, works on the restored
@@ -306,7 +306,7 @@ namespace OxmlGit
             if (string.IsNullOrWhiteSpace(comment)) return false;
             // Only ASCII letters, digits, space, '-' and '_' are accepted, so comments containing
             // non-ASCII characters are rejected.
-            var regex = new System.Text.RegularExpressions.Regex(@"^[a-zA-Z0-9\-_ ]+$");
+            var regex = new Regex(@"^[a-zA-Z0-9\-_ ]+$");
             if (!regex.IsMatch(comment.Trim())) return false;
             return true;
         }
