@@ -274,13 +274,11 @@ namespace OxmlGit
             {
                 string dir = Path.GetDirectoryName(currentFull);
                 if (string.IsNullOrEmpty(dir)) dir = Path.GetTempPath();
-                string baseName0 = Path.GetFileNameWithoutExtension(currentFull);
-                if (string.IsNullOrEmpty(baseName0)) baseName0 = "doc"; // 原文档从未存过时用固定名 "doc"
-                string baseName = baseName0;
+                string baseName = Path.GetFileNameWithoutExtension(currentFull);
+                if (string.IsNullOrEmpty(baseName)) baseName = "doc"; // 原文档从未存过时用固定名 "doc"
 
-                string saveTo = Path.Combine(dir, baseName + ".docx");
                 int k = 1;
-                string candidate = saveTo;
+                string candidate = Path.Combine(dir, baseName + ".docx");
                 // Candidates run as name.docx, then "name (1).docx", "name (2).docx", and so on,
                 // until one is unused. For example, if a.docx and "a (1).docx" both exist, "a
                 // (2).docx" is chosen. The extension is always .docx, whatever the original was.
@@ -317,19 +315,17 @@ namespace OxmlGit
             if (string.IsNullOrEmpty(currentFull)) return "";
             string dir = Path.GetDirectoryName(currentFull);
             if (string.IsNullOrEmpty(dir)) dir = Path.GetTempPath();
-            string baseName0 = Path.GetFileNameWithoutExtension(currentFull);
-            if (string.IsNullOrEmpty(baseName0)) baseName0 = "doc"; // 原文档从未存过时用固定名 "doc"
-            string baseName = baseName0;
+            string baseName = Path.GetFileNameWithoutExtension(currentFull);
+            if (string.IsNullOrEmpty(baseName)) baseName = "doc"; // 原文档从未存过时用固定名 "doc"
 
-            string saveTo = Path.Combine(dir, baseName + ".docx");
             int k = 1;
-            string cand = saveTo;
-            while (File.Exists(cand))
+            string candidate = Path.Combine(dir, baseName + ".docx");
+            while (File.Exists(candidate))
             {
-                cand = Path.Combine(dir, baseName + " (" + k + ").docx");
+                candidate = Path.Combine(dir, baseName + " (" + k + ").docx");
                 k++;
             }
-            return cand;
+            return candidate;
         }
 
         // ---- 版本核验：重算 base64 哈希 / 校验图片计数 ----
