@@ -254,7 +254,7 @@ namespace OxmlGit
                 var last = doc.Paragraphs[doc.Paragraphs.Count].Range;
                 string text = "";
                 try { text = last.Text ?? ""; } catch { }
-                if (string.IsNullOrWhiteSpace(text.Trim()))
+                if (string.IsNullOrWhiteSpace(text))
                 {
                     // Word never deletes the final paragraph mark, so the mark before it goes instead.
                     object missing = Type.Missing;
